@@ -350,7 +350,7 @@ namespace HistogramWebControl
 		}
 		/// <summary>
 		/// Rounds the maximum up to a round top value, then splits it into kds steps. Example: 372
-		/// has second digit 7 &gt; 4, so the top is (3.72+1)*100 = 472 and 472/5 = 94. Values up to
+		/// has second digit 7 &gt; 4, so the top is (3+1)*100 = 400 and 400/5 = 80. Values up to
 		/// 9 use a top of 5 or 10. A step of 0 becomes 1, because Getkd divides by it.
 		/// </summary>
 		private int Getkddw(float MaxNumber)
@@ -362,9 +362,9 @@ namespace HistogramWebControl
 				int tw=int.Parse(max.ToString().Substring(1, 1));
 				int nlen=max.ToString().Length-1;
 				if(tw>4)
-					kddwz= ((max / Math.Pow(10, nlen))+1) * Math.Pow(10, nlen);
+					kddwz= ((max / (int)Math.Pow(10, nlen))+1) * Math.Pow(10, nlen);
 				else
-					kddwz= ((max / Math.Pow(10, nlen))+0.5) * Math.Pow(10, nlen);
+					kddwz= ((max / (int)Math.Pow(10, nlen))+0.5) * Math.Pow(10, nlen);
 			}
             else 
 			{
