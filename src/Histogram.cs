@@ -143,6 +143,8 @@ namespace HistogramWebControl
 
 			Bitmap bp=new Bitmap(zmwidth,zmheight);
 			Graphics g=Graphics.FromImage(bp);
+			Font font=new Font("宋体",9);
+			Pen pen=new Pen(lcolor);
 
 			   // Plot width grows with series count and the longest table. Example: 2 tables, 3
 			   // rows, hwidth 20, hjj 20 gives (2*20+20)*3+30 = 210, so zmwidth = 210+30+160 =
@@ -153,13 +155,16 @@ namespace HistogramWebControl
 			// so positive bars go up and negative bars go down from one axis.
 			if(Pflag&&Nflag)
 			{
+				g.Dispose();
+				bp.Dispose();
 				bp=new Bitmap(zmwidth,zmheight*2);
 				g=Graphics.FromImage(bp);
 				g.Clear(Color.AliceBlue);
 				
-				g.FillRectangle(new SolidBrush(Color.WhiteSmoke),cxleft,cxtop,width,height*2);
+				g.FillRectangle(Brushes.WhiteSmoke,cxleft,cxtop,width,height*2);
 				g.DrawRectangle(Pens.Black, cxleft, cxtop, width, height*2);
-				g.DrawString(text,new Font("宋体",12,FontStyle.Bold),new SolidBrush(Color.Black),new PointF(cxleft,10));
+				using(Font title=new Font("宋体",12,FontStyle.Bold))
+					g.DrawString(text,title,Brushes.Black,new PointF(cxleft,10));
 
 				// Gridlines run from -kds to kds units around the zero line. The loop stops once a
 				// line would fall outside the plot.
@@ -169,9 +174,9 @@ namespace HistogramWebControl
 					{
 						break;
 					}
-					g.DrawString(Convert.ToString(i*kddw),new Font("宋体",9),new SolidBrush(Color.Black),new PointF(2,cxtop+height-Getkd(i*kddw)-10));		
+					g.DrawString(Convert.ToString(i*kddw),font,Brushes.Black,new PointF(2,cxtop+height-Getkd(i*kddw)-10));		
 					int PY=cxtop+height-(int)Getkd(i * kddw);				
-					g.DrawLine(new Pen(lcolor), new Point(cxleft-4, PY), new Point(cxleft +width, PY));
+					g.DrawLine(pen, new Point(cxleft-4, PY), new Point(cxleft +width, PY));
 				}
 				PrintBar(g,table);
 			}
@@ -181,13 +186,15 @@ namespace HistogramWebControl
 				// saved.
 				if(Pflag)
 				{
+					g.Dispose();
+					bp.Dispose();
 					bp=new Bitmap(zmwidth,zmheight);
 					g=Graphics.FromImage(bp);
 					g.Clear(Color.AliceBlue);
 				
-					g.FillRectangle(new SolidBrush(Color.WhiteSmoke),cxleft,cxtop,width,height);
+					g.FillRectangle(Brushes.WhiteSmoke,cxleft,cxtop,width,height);
 					g.DrawRectangle(Pens.Black, cxleft, cxtop, width, height);
-					g.DrawString(text,new Font("宋体",9),new SolidBrush(Color.Black),new PointF(cxleft,10));
+					g.DrawString(text,font,Brushes.Black,new PointF(cxleft,10));
 
 					for(int i=0;i<=kds;i++)
 					{
@@ -195,9 +202,9 @@ namespace HistogramWebControl
 						{
 							break;
 						}
-						g.DrawString(Convert.ToString(i*kddw),new Font("宋体",9),new SolidBrush(Color.Black),new PointF(2,zmheight-(Getkd(i * kddw) + (zmheight - cxtop - height) +4)));			
+						g.DrawString(Convert.ToString(i*kddw),font,Brushes.Black,new PointF(2,zmheight-(Getkd(i * kddw) + (zmheight - cxtop - height) +4)));			
 						int PY=zmheight-((int)Getkd(i * kddw) + (zmheight - cxtop - height));				
-						g.DrawLine(new Pen(lcolor), new Point(cxleft-4, PY), new Point(cxleft +width, PY));
+						g.DrawLine(pen, new Point(cxleft-4, PY), new Point(cxleft +width, PY));
 					}
 					PrintBar(g,table);
 				}
@@ -207,13 +214,15 @@ namespace HistogramWebControl
 					// downward. The larger top margin leaves room for the category labels above
 					// it.
 					cxtop  =40;
+					g.Dispose();
+					bp.Dispose();
 					bp=new Bitmap(zmwidth,zmheight);
 					g=Graphics.FromImage(bp);
 					g.Clear(Color.AliceBlue);
 				
-					g.FillRectangle(new SolidBrush(Color.WhiteSmoke),cxleft,cxtop,width,height);
+					g.FillRectangle(Brushes.WhiteSmoke,cxleft,cxtop,width,height);
 					g.DrawRectangle(Pens.Black, cxleft, cxtop, width, height);
-					g.DrawString(text,new Font("宋体",9),new SolidBrush(Color.Black),new PointF(cxleft,5));
+					g.DrawString(text,font,Brushes.Black,new PointF(cxleft,5));
 
 					for(int i=0;i<=kds;i++)
 					{
@@ -221,32 +230,37 @@ namespace HistogramWebControl
 						{
 							break;
 						}
-						g.DrawString(Convert.ToString(-i*kddw),new Font("宋体",9),new SolidBrush(Color.Black),new PointF(2,cxtop+Getkd(i*kddw)-10));			
+						g.DrawString(Convert.ToString(-i*kddw),font,Brushes.Black,new PointF(2,cxtop+Getkd(i*kddw)-10));			
 						int PY=cxtop+(int)Getkd(i * kddw);				
-						g.DrawLine(new Pen(lcolor), new Point(cxleft-4, PY), new Point(cxleft +width, PY));
+						g.DrawLine(pen, new Point(cxleft-4, PY), new Point(cxleft +width, PY));
 					}
 					NPrintBar(g,table);
 				}
 			}
 
 
-			// createtime is part of the file name, so charts with different values get different
-			// files. Equal values overwrite the same file.
-			FileStream fs =new FileStream(Page.Server.MapPath(Page.Request.Url.AbsolutePath.Replace(".aspx","Bar"+ createtime + ".jpg")),FileMode.Create);
+			// createtime and a new Guid make the file name, so each render writes its own file and
+			// concurrent requests never share one.
+			string file=Page.Request.Url.AbsolutePath.Replace(".aspx","Bar"+ createtime + "_" + Guid.NewGuid().ToString("N") + ".jpg");
+			FileStream fs =new FileStream(Page.Server.MapPath(file),FileMode.Create);
 			bp.Save(fs,ImageFormat.Jpeg);
 			bp.Dispose();
 			g.Dispose();
+			font.Dispose();
+			pen.Dispose();
 			fs.Close();
-			return"<img src="+Page.Request.Url.AbsolutePath.Replace(".aspx","Bar"+ createtime + ".jpg")+" ></img>";
+			return"<img src="+file+" ></img>";
 		}
 
 		private void PrintBar(Graphics bp,Hashtable table)
 		{
 			int tablecount=0;
 			int count=table.Count;
+			Font font=new Font("宋体",9);
 			foreach(DictionaryEntry de in table)
 			{	
 				hcolor=GetChartItemColor(tablecount);
+				SolidBrush brush=new SolidBrush(hcolor);
 				tablecount++;
 				dt=(DataTable)de.Value;
 				for(int i=0;i<dt.Rows.Count;i++)
@@ -267,25 +281,29 @@ namespace HistogramWebControl
 						y=cxtop+height+1;
 					}
 					bp.DrawRectangle(Pens.Black,x,y,hwidth,v);
-					bp.FillRectangle(new SolidBrush(hcolor),x,y,hwidth,v);
+					bp.FillRectangle(brush,x,y,hwidth,v);
 					// Category labels come only from the first series.
 					if(tablecount==1)
-						bp.DrawString(dt.Rows[i].ItemArray[0].ToString(),new Font("宋体",9),new SolidBrush(Color.Black),new PointF(x,height+cxtop+1));
-					bp.DrawString(dt.Rows[i].ItemArray[1].ToString(),new Font("宋体",9),new SolidBrush(Color.Black),new PointF(x,y-12));
+						bp.DrawString(dt.Rows[i].ItemArray[0].ToString(),font,Brushes.Black,new PointF(x,height+cxtop+1));
+					bp.DrawString(dt.Rows[i].ItemArray[1].ToString(),font,Brushes.Black,new PointF(x,y-12));
 				}
 				// One legend entry per series, stacked 15 px apart to the right of the plot.
 				bp.DrawRectangle(Pens.Black,cxleft+width+20,cxtop+tablecount*15+5,10,5);
-				bp.FillRectangle(new SolidBrush(hcolor),cxleft+width+20,cxtop+tablecount*15+5,10,5);
-				bp.DrawString(dt.TableName,new Font("宋体",9),new SolidBrush(Color.Black),new Point(width+cxleft+30,cxtop+tablecount*15+5));
+				bp.FillRectangle(brush,cxleft+width+20,cxtop+tablecount*15+5,10,5);
+				bp.DrawString(dt.TableName,font,Brushes.Black,new Point(width+cxleft+30,cxtop+tablecount*15+5));
+				brush.Dispose();
 			}
+			font.Dispose();
 		}
 		private void NPrintBar(Graphics bp,Hashtable table)
 		{
 			int tablecount=0;
 			int count=table.Count;
+			Font font=new Font("宋体",9);
 			foreach(DictionaryEntry de in table)
 			{	
 				hcolor=GetChartItemColor(tablecount);
+				SolidBrush brush=new SolidBrush(hcolor);
 				tablecount++;
 				dt=(DataTable)de.Value;
 				for(int i=0;i<dt.Rows.Count;i++)
@@ -298,15 +316,17 @@ namespace HistogramWebControl
 					// downward bar.
 					v=-v;
 					bp.DrawRectangle(Pens.Black,x,y+1,hwidth,v);
-					bp.FillRectangle(new SolidBrush(hcolor),x,y+1,hwidth,v);
+					bp.FillRectangle(brush,x,y+1,hwidth,v);
 					if(tablecount==1)
-						bp.DrawString(dt.Rows[i].ItemArray[0].ToString(),new Font("宋体",9),new SolidBrush(Color.Black),new PointF(x,cxtop-15));
-					bp.DrawString(dt.Rows[i].ItemArray[1].ToString(),new Font("宋体",9),new SolidBrush(Color.Black),new PointF(x,y+v+5));
+						bp.DrawString(dt.Rows[i].ItemArray[0].ToString(),font,Brushes.Black,new PointF(x,cxtop-15));
+					bp.DrawString(dt.Rows[i].ItemArray[1].ToString(),font,Brushes.Black,new PointF(x,y+v+5));
 				}
 				bp.DrawRectangle(Pens.Black,cxleft+width+20,cxtop+tablecount*15+5,10,5);
-				bp.FillRectangle(new SolidBrush(hcolor),cxleft+width+20,cxtop+tablecount*15+5,10,5);
-				bp.DrawString(dt.TableName,new Font("宋体",9),new SolidBrush(Color.Black),new Point(width+cxleft+30,cxtop+tablecount*15+5));
+				bp.FillRectangle(brush,cxleft+width+20,cxtop+tablecount*15+5,10,5);
+				bp.DrawString(dt.TableName,font,Brushes.Black,new Point(width+cxleft+30,cxtop+tablecount*15+5));
+				brush.Dispose();
 			}
+			font.Dispose();
 		}
 		/// <summary>
 		/// Converts a value to pixels at height/(kds*kddw) per unit. Example: 250/(5*100) = 0.5 px,

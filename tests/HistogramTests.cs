@@ -73,9 +73,11 @@ namespace HistogramWebControl.Tests
 			return Render(createtime,null,out kddw,tables);
 		}
 
-		static string Jpeg(string createtime)
+		// The file that the page's <img src=/ChartBar<createtime>_<id>.jpg ></img> tag names.
+		static string Jpeg(string html)
 		{
-			return Path.Combine(site,"ChartBar"+createtime+".jpg");
+			Assert.Matches("^<img src=/ChartBar[^ ]*_[0-9a-f]{32}\\.jpg ></img>$",html);
+			return Path.Combine(site,html.Substring(10,html.Length-18));
 		}
 
 		// JPEG is lossy, so colours are compared within a tolerance.
@@ -89,8 +91,11 @@ namespace HistogramWebControl.Tests
 		{
 			// Both series hold the same values, so the Hashtable's order does not matter.
 			string html=Render("Pos",Table("2024",100,200,300),Table("2025",100,200,300));
-			Assert.Equal("<img src=/ChartBarPos.jpg ></img>",html);
-			using(Bitmap bp=new Bitmap(Jpeg("Pos")))
+			Assert.StartsWith("<img src=/ChartBarPos_",html);
+			// A second render with the same CreateTime gets its own file and leaves this one as it was.
+			string other=Render("Pos",Table("2025",-100));
+			Assert.NotEqual(Jpeg(html),Jpeg(other));
+			using(Bitmap bp=new Bitmap(Jpeg(html)))
 			{
 				// (2*20+20)*3+30 = 210 wide plot, plus 30 left and 160 right.
 				Assert.Equal(400,bp.Width);
@@ -105,8 +110,7 @@ namespace HistogramWebControl.Tests
 		[Fact]
 		public void NegativeValuesHangFromTheTopAxis()
 		{
-			Render("Neg",Table("2025",-100,-200,-300));
-			using(Bitmap bp=new Bitmap(Jpeg("Neg")))
+			using(Bitmap bp=new Bitmap(Jpeg(Render("Neg",Table("2025",-100,-200,-300)))))
 			{
 				Assert.Equal(300,bp.Height);
 				// The axis is at cxtop 40; the first bar runs from y 41 down at x 50..70.
@@ -117,8 +121,7 @@ namespace HistogramWebControl.Tests
 		[Fact]
 		public void MixedSignsDoubleTheCanvasAroundTheMiddleAxis()
 		{
-			Render("Mix",Table("2025",300,-300));
-			using(Bitmap bp=new Bitmap(Jpeg("Mix")))
+			using(Bitmap bp=new Bitmap(Jpeg(Render("Mix",Table("2025",300,-300)))))
 			{
 				Assert.Equal(600,bp.Height);
 				// The zero line is at y 280: row 0 stands above it, row 1 hangs below it.
@@ -133,7 +136,7 @@ namespace HistogramWebControl.Tests
 		public void NoTablesWriteNothing()
 		{
 			Assert.Equal("",Render("None"));
-			Assert.False(File.Exists(Jpeg("None")));
+			Assert.Empty(Directory.GetFiles(site,"ChartBarNone*"));
 		}
 
 		[Fact]
@@ -145,10 +148,10 @@ namespace HistogramWebControl.Tests
 			settings["Hjj"]=30;
 			settings["Cxright"]=50;
 			float kddw;
-			Render("Set",settings,out kddw,Table("2025",100,200,300));
+			string html=Render("Set",settings,out kddw,Table("2025",100,200,300));
 			// A top of 350 in 7 steps; (30+30)*3+30 = 210 wide plot, plus 30 left and 50 right.
 			Assert.Equal(50,kddw);
-			using(Bitmap bp=new Bitmap(Jpeg("Set")))
+			using(Bitmap bp=new Bitmap(Jpeg(html)))
 				Assert.Equal(290,bp.Width);
 			Histogram histogram=new Histogram();
 			Assert.Throws<ArgumentOutOfRangeException>(()=>histogram.Kds=0);
@@ -160,8 +163,7 @@ namespace HistogramWebControl.Tests
 		[Fact]
 		public void DBNullIsDrawnAsZero()
 		{
-			Assert.Equal("<img src=/ChartBarNull.jpg ></img>",Render("Null",Table("2025",DBNull.Value,200)));
-			using(Bitmap bp=new Bitmap(Jpeg("Null")))
+			using(Bitmap bp=new Bitmap(Jpeg(Render("Null",Table("2025",DBNull.Value,200)))))
 			{
 				Assert.False(Near(Color.Green,bp.GetPixel(65,275)));
 				Assert.True(Near(Color.Green,bp.GetPixel(105,275)));
