@@ -139,7 +139,6 @@ namespace HistogramWebControl
 			// Scale unit per gridline, derived from the largest absolute value.
 			kddw=Getkddw(maxnum);
 			int count=table.Count;
-			int largetotalnum=Rows;
 
 			Bitmap bp=new Bitmap(zmwidth,zmheight);
 			Graphics g=Graphics.FromImage(bp);
@@ -149,7 +148,7 @@ namespace HistogramWebControl
 			   // Plot width grows with series count and the longest table. Example: 2 tables, 3
 			   // rows, hwidth 20, hjj 20 gives (2*20+20)*3+30 = 210, so zmwidth = 210+30+160 =
 			   // 400.
-			   width=(count*hwidth+hjj)*largetotalnum+30;
+			   width=(count*hwidth+hjj)*Rows+30;
 			   zmwidth=width+cxleft+cxright;
 			// With mixed signs the canvas is twice as tall and the zero line sits at cxtop+height,
 			// so positive bars go up and negative bars go down from one axis.
@@ -265,7 +264,7 @@ namespace HistogramWebControl
 				dt=(DataTable)de.Value;
 				for(int i=0;i<dt.Rows.Count;i++)
 				{
-					if(dt.Rows[i].ItemArray[1].GetType().Name.ToString()=="DBNull") dt.Rows[i].ItemArray[1]=0;
+					if(dt.Rows[i].ItemArray[1].GetType().Name=="DBNull") dt.Rows[i].ItemArray[1]=0;
 					// Values are read as text and parsed back, so the cell must format as a
 					// number.
 					int v=(int)Getkd(Convert.ToSingle(dt.Rows[i].ItemArray[1].ToString()));
@@ -308,7 +307,7 @@ namespace HistogramWebControl
 				dt=(DataTable)de.Value;
 				for(int i=0;i<dt.Rows.Count;i++)
 				{
-					if(dt.Rows[i].ItemArray[1].GetType().Name.ToString()=="DBNull") dt.Rows[i].ItemArray[1]=0;
+					if(dt.Rows[i].ItemArray[1].GetType().Name=="DBNull") dt.Rows[i].ItemArray[1]=0;
 					int v=(int)Getkd(Convert.ToSingle(dt.Rows[i].ItemArray[1].ToString()));
 					int x=(count*hwidth+hjj)*i+tablecount*hwidth+cxleft;
 					int y=cxtop;
@@ -334,9 +333,8 @@ namespace HistogramWebControl
 		/// </summary>
 		private float Getkd(float Tsize)
 		{
-			float xl=1;
-			xl=height / (kds * (float)kddw) ;
-			return (float)Tsize * xl;
+			float xl=height / (kds * kddw) ;
+			return Tsize * xl;
 		}
 		/// <summary>
 		/// Returns the largest absolute value and records the longest row count and which signs
