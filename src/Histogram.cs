@@ -251,7 +251,7 @@ namespace HistogramWebControl
 			return"<img src="+file+" ></img>";
 		}
 
-		private void PrintBar(Graphics bp,Hashtable table)
+		private void PrintBar(Graphics g,Hashtable table)
 		{
 			int tablecount=0;
 			int count=table.Count;
@@ -279,22 +279,22 @@ namespace HistogramWebControl
 						v=-v;
 						y=cxtop+height+1;
 					}
-					bp.DrawRectangle(Pens.Black,x,y,hwidth,v);
-					bp.FillRectangle(brush,x,y,hwidth,v);
+					g.DrawRectangle(Pens.Black,x,y,hwidth,v);
+					g.FillRectangle(brush,x,y,hwidth,v);
 					// Category labels come only from the first series.
 					if(tablecount==1)
-						bp.DrawString(dt.Rows[i].ItemArray[0].ToString(),font,Brushes.Black,new PointF(x,height+cxtop+1));
-					bp.DrawString(dt.Rows[i].ItemArray[1].ToString(),font,Brushes.Black,new PointF(x,y-12));
+						g.DrawString(dt.Rows[i].ItemArray[0].ToString(),font,Brushes.Black,new PointF(x,height+cxtop+1));
+					g.DrawString(dt.Rows[i].ItemArray[1].ToString(),font,Brushes.Black,new PointF(x,y-12));
 				}
 				// One legend entry per series, stacked 15 px apart to the right of the plot.
-				bp.DrawRectangle(Pens.Black,cxleft+width+20,cxtop+tablecount*15+5,10,5);
-				bp.FillRectangle(brush,cxleft+width+20,cxtop+tablecount*15+5,10,5);
-				bp.DrawString(dt.TableName,font,Brushes.Black,new Point(width+cxleft+30,cxtop+tablecount*15+5));
+				g.DrawRectangle(Pens.Black,cxleft+width+20,cxtop+tablecount*15+5,10,5);
+				g.FillRectangle(brush,cxleft+width+20,cxtop+tablecount*15+5,10,5);
+				g.DrawString(dt.TableName,font,Brushes.Black,new Point(width+cxleft+30,cxtop+tablecount*15+5));
 				brush.Dispose();
 			}
 			font.Dispose();
 		}
-		private void NPrintBar(Graphics bp,Hashtable table)
+		private void NPrintBar(Graphics g,Hashtable table)
 		{
 			int tablecount=0;
 			int count=table.Count;
@@ -314,15 +314,15 @@ namespace HistogramWebControl
 					// Getkd gives a negative height for a negative value, so negating it yields a
 					// downward bar.
 					v=-v;
-					bp.DrawRectangle(Pens.Black,x,y+1,hwidth,v);
-					bp.FillRectangle(brush,x,y+1,hwidth,v);
+					g.DrawRectangle(Pens.Black,x,y+1,hwidth,v);
+					g.FillRectangle(brush,x,y+1,hwidth,v);
 					if(tablecount==1)
-						bp.DrawString(dt.Rows[i].ItemArray[0].ToString(),font,Brushes.Black,new PointF(x,cxtop-15));
-					bp.DrawString(dt.Rows[i].ItemArray[1].ToString(),font,Brushes.Black,new PointF(x,y+v+5));
+						g.DrawString(dt.Rows[i].ItemArray[0].ToString(),font,Brushes.Black,new PointF(x,cxtop-15));
+					g.DrawString(dt.Rows[i].ItemArray[1].ToString(),font,Brushes.Black,new PointF(x,y+v+5));
 				}
-				bp.DrawRectangle(Pens.Black,cxleft+width+20,cxtop+tablecount*15+5,10,5);
-				bp.FillRectangle(brush,cxleft+width+20,cxtop+tablecount*15+5,10,5);
-				bp.DrawString(dt.TableName,font,Brushes.Black,new Point(width+cxleft+30,cxtop+tablecount*15+5));
+				g.DrawRectangle(Pens.Black,cxleft+width+20,cxtop+tablecount*15+5,10,5);
+				g.FillRectangle(brush,cxleft+width+20,cxtop+tablecount*15+5,10,5);
+				g.DrawString(dt.TableName,font,Brushes.Black,new Point(width+cxleft+30,cxtop+tablecount*15+5));
 				brush.Dispose();
 			}
 			font.Dispose();
@@ -331,10 +331,10 @@ namespace HistogramWebControl
 		/// Converts a value to pixels at height/(kds*kddw) per unit. Example: 250/(5*100) = 0.5 px,
 		/// so 300 maps to 150 px.
 		/// </summary>
-		private float Getkd(float Tsize)
+		private float Getkd(float value)
 		{
 			float xl=height / (kds * kddw) ;
-			return Tsize * xl;
+			return value * xl;
 		}
 		/// <summary>
 		/// Returns the largest absolute value and records the longest row count and which signs
